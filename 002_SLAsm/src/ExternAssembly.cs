@@ -64,7 +64,7 @@ namespace SLAsm {
                 return IL;
 
             foreach( string s in UnSupportedAttributes ) {
-                string tmpRegString = ".custom instance void \\[" + Name + @"\]" + s + @"::.ctor[^=]*=[\s]*\([^\)]*\)[^\}]*$";
+                string tmpRegString = ".custom instance void \\[" + Name + @"\]" + s + @"::.ctor[^=]*=[\s]*\([^\)]*\)[^\n]*$";
                 Regex reg = new Regex(tmpRegString, RegexOptions.Multiline);
                 if( reg.IsMatch(IL) ) {
                     Console.WriteLine("Removing Unsupported Attribute " + s);

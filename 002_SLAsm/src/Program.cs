@@ -148,7 +148,7 @@ namespace SLAsm {
                         strIL = ext.FixAssembly(strIL);
                     }
 
-                    Regex regStrongKey = new Regex(@".publickey\s=\s\([^\)]*\)", RegexOptions.Compiled);
+                    Regex regStrongKey = new Regex(@".publickey\s=\s\((?:[^\)/]|//[^\n]*)*\)", RegexOptions.Compiled);
                     Match keyMatch = regStrongKey.Match(strIL);
                     if( keyMatch != null && keyMatch.Length != 0 ) {
                         Console.WriteLine("Removing Strong name Key...");
@@ -178,7 +178,7 @@ namespace SLAsm {
                 if( !string.IsNullOrEmpty(strongKeyPath) ) {
                     args_fmt += string.Format(" /key=\"{0}\"", strongKeyPath);
                 }
-                args_fmt = "/Quiet /Optiomize " + args_fmt;
+                args_fmt = "/Quiet " + args_fmt;
                 if (!Directory.Exists(Path.GetDirectoryName(outputPath)))
                     Directory.CreateDirectory(Path.GetDirectoryName(outputPath));   
                 
