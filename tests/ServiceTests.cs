@@ -11,8 +11,8 @@ namespace WCFHelpers.Tests {
     /// The test service's jobs through SimpleClient, against the site that `004_WCFHelpersTestService/host start` runs.
     /// </summary>
     public class ServiceTests {
-        private static SimpleClient NewClient(bool handlesFaults) {
-            var client = new SimpleClient(new BasicHttpBinding(), new EndpointAddress("http://localhost:1210/SimpleService.svc"));
+        private static SimpleClient NewClient(bool handlesFaults, string address = "http://localhost:1210/SimpleService.svc") {
+            var client = new SimpleClient(new BasicHttpBinding(), new EndpointAddress(address));
             client.HandlesFaults = handlesFaults;
             return client;
         }
@@ -54,6 +54,13 @@ namespace WCFHelpers.Tests {
             Assert.Equal("Could not locate info item '7'", ex.Fault.InnerFault.Message);
             var fault = Assert.IsType<FaultDetailException>(CallAsync(client, 7).Exception).Fault;
             Assert.Equal("Could not locate info item '7'", fault.InnerFault.Message);
+        }
+
+        [Fact]
+        public void UnreachableServiceFailsTheCallAndHandsTheExceptionToTheCallback() {
+            var client = NewClient(true, "http://localhost:1/SimpleService.svc");
+            Assert.IsAssignableFrom<CommunicationException>(Assert.ThrowsAny<Exception>(() => client.GetSimpleInfoDirect(1)));
+            Assert.IsAssignableFrom<CommunicationException>(CallAsync(client, 1).Exception);
         }
     }
 }
