@@ -6,7 +6,6 @@ namespace WCFHelpers.Client {
     /// What a caller needs to see of an exception of the service: its type and message, and those of its inner exception.
     /// Travels as the detail of a SOAP fault, or in a header of the reply for clients that do not handle faults.
     /// </summary>
-    [Serializable]
     [DataContract(Namespace = FaultDetail.Namespace)]
     public class FaultDetail {
         public const string Namespace = "urn:WCFHelpers";
