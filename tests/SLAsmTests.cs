@@ -6,7 +6,7 @@ namespace WCFHelpers.Tests {
     using Xunit;
 
     /// <summary>
-    /// SLAsm.exe as users run it, under mono with absolute paths; its results are read with the ildasm beside it.
+    /// SLAsm.exe as users run it, under mono; its results are read with the ildasm beside it.
     /// </summary>
     public class SLAsmTests {
         private static readonly string BinDir = AppDomain.CurrentDomain.BaseDirectory;
@@ -65,6 +65,10 @@ namespace WCFHelpers.Tests {
             Assert.Matches(@"\.hash algorithm 0x00008004\s*\.ver 1:0:0:0\s*}", after);
             Assert.Equal(Regex.Matches(before, @"^\s*\.custom ", RegexOptions.Multiline).Count - 1, Regex.Matches(after, @"^\s*\.custom ", RegexOptions.Multiline).Count);
             Assert.Equal(Regex.Matches(before, @"\.method |IL_\w+:").Count, Regex.Matches(after, @"\.method |IL_\w+:").Count);
+
+            Environment.CurrentDirectory = dir;
+            RunSLAsm(SLAsm, "\"" + dll + "\" /Output=Bare.dll", 0);
+            Assert.True(File.Exists(Path.Combine(dir, "Bare.dll")));
         }
 
         [Fact]
@@ -80,6 +84,8 @@ namespace WCFHelpers.Tests {
 
             Assert.Contains("Removing Strong name Key", RunSLAsm(SLAsm, "\"" + signed + "\"", 0));
             Assert.DoesNotContain(".publickey = (", Disassemble(Path.Combine(dir, "out", "Signed.SL.dll")));
+
+            Assert.Contains("ILAsm Faild!", RunSLAsm(SLAsm, "\"" + dll + "\" /Key=" + Path.Combine(dir, "no-such-key.snk"), 1));
         }
 
         [Fact]

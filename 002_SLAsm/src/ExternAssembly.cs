@@ -38,7 +38,7 @@ namespace SLAsm {
                     assDef = sbTmp.ToString();
                 }
 
-                Regex regVersion = new Regex(@".ver \d:\d:\d:\d", RegexOptions.Compiled);
+                Regex regVersion = new Regex(@".ver \d+:\d+:\d+:\d+", RegexOptions.Compiled);
                 Match m2 = regVersion.Match(assDef);
                 if( m2 != null && m2.Length > 0 ) {
                     StringBuilder sbTmp = new StringBuilder(assDef.Length);

@@ -167,6 +167,7 @@ namespace SLAsm {
             }
 
             // Third: Re-Assemble the assembly 
+            int exitCode;
             {
                 string args_fmt = "\"{0}.il\" /dll /out:\"{1}\"";
 
@@ -179,6 +180,7 @@ namespace SLAsm {
                     args_fmt += string.Format(" /key=\"{0}\"", strongKeyPath);
                 }
                 args_fmt = "/Quiet " + args_fmt;
+                outputPath = Path.GetFullPath(outputPath);
                 if (!Directory.Exists(Path.GetDirectoryName(outputPath)))
                     Directory.CreateDirectory(Path.GetDirectoryName(outputPath));   
                 
@@ -192,7 +194,8 @@ namespace SLAsm {
                 if( !p.HasExited ) {
                     p.WaitForExit();
                 }
-                if( p.ExitCode != 0 )
+                exitCode = p.ExitCode;
+                if( exitCode != 0 )
                     Console.WriteLine("ILAsm Faild!");
                 else
                     Console.WriteLine(string.Format("Silverlight Compatible Assembly created in: '{0}'", outputPath));
@@ -207,7 +210,7 @@ namespace SLAsm {
                     File.Delete(resFile);
             }
 
-            return 0;
+            return exitCode;
         }
     }
 }

@@ -93,7 +93,9 @@ namespace WCFHelpers.Service.Async {
             if (!IsCompleted) {
                 // If the operation Isn't done, wait for it
                 AsyncWaitHandle.WaitOne();
-                AsyncWaitHandle.Close();
+            }
+            if (m_AsyncWaitHandle != null) {
+                m_AsyncWaitHandle.Close();
                 m_AsyncWaitHandle = null;  // Allow early GC
             }
 
