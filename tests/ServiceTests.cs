@@ -8,7 +8,7 @@ namespace WCFHelpers.Tests {
     using Xunit;
 
     /// <summary>
-    /// The test service's jobs through SimpleClient, against the site that `004_WCFHelpersTestService/host start` runs.
+    /// The test service's jobs through SimpleClient, against the site that `WCFHelpers.Test.Service/host start` runs.
     /// </summary>
     public class ServiceTests {
         private static SimpleClient NewClient(bool handlesFaults, string address = "http://localhost:1210/SimpleService.svc") {
