@@ -14,7 +14,7 @@ namespace SLAsm {
         public string[] UnSupportedAttributes { get; set; }
 
         public bool IsEmpty {
-            get { return string.IsNullOrEmpty((Name)); }
+            get { return string.IsNullOrEmpty(Name); }
         }
 
         public string FixAssembly(string IL) {

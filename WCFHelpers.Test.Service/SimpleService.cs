@@ -3,8 +3,6 @@ using System;
 
 namespace WCFHelpers.Test.Service
 {
-#region
-
 public class SimpleService : global::WCFHelpers.Test.Contract.ISimpleService
 {
     #region ISimpleService Members
@@ -36,7 +34,4 @@ public class SimpleService : global::WCFHelpers.Test.Contract.ISimpleService
 
     #endregion
 }
-
-#endregion
-
 }

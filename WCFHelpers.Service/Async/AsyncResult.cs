@@ -70,11 +70,8 @@ namespace WCFHelpers.Service.Async {
             m_exception = exception;
 
             // Mark the operation as completed
-            int state = (int)m_CompletedState;
-            States prevState = (States)Interlocked.Exchange(
-                ref state, completedSynchronously ? (int)States.CompletedSynchronously : (int)States.CompletedAsynchronously
-                );
-            m_CompletedState = (States)state;
+            States prevState = m_CompletedState;
+            m_CompletedState = completedSynchronously ? States.CompletedSynchronously : States.CompletedAsynchronously;
 
             if (prevState != States.Pending)
                 throw new InvalidOperationException("You can set a result only once");
@@ -154,7 +151,7 @@ namespace WCFHelpers.Service.Async {
 
         public AsyncResult(AsyncCallback asyncCallback, Object state) : base(asyncCallback, state) { }
 
-        public static new AsyncResult<TResult> BeginAsync(Method<TResult> method, AsyncCallback asyncCallback, Object state) {
+        public static AsyncResult<TResult> BeginAsync(Method<TResult> method, AsyncCallback asyncCallback, Object state) {
             var args = new object[]{
                  method
                 , new AsyncResult<TResult>(asyncCallback, state)
